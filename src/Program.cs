@@ -32,8 +32,9 @@ namespace InControlCMD2
                 devicelist.Add(new Devices { DeviceGuid = value, DeviceName = entry });
             }
 
-            var ops = new CommandLine.Parser(with => with.MutuallyExclusive = true);
-            if (ops.ParseArguments(args, options))
+            var ops = new CommandLine.Parser();
+            var result = ops.ParseArguments(() => options, args);
+            if (result.Tag == CommandLine.ParserResultType.Parsed)
             {
                 if (options.Build)
                 {
@@ -167,7 +168,7 @@ namespace InControlCMD2
             else
             {
                 logger("An error occurred processing parameters.");
-                Console.Write(options.GetUsage());
+                Console.Write(options.GetUsage(result));
             }
         }
 
