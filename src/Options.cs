@@ -36,8 +36,11 @@ namespace InControlCMD2
         {
             var usage = CommandLine.Text.HelpText.AutoBuild(result, (CommandLine.Text.HelpText current) => CommandLine.Text.HelpText.DefaultParsingErrorsHandler(result, current), e => e);
             Console.Write(usage);
-            Console.WriteLine("Press any key to exit..");
-            Console.ReadKey();
+            if (!Console.IsInputRedirected)
+            {
+                Console.WriteLine("Press any key to exit..");
+                Console.ReadKey();
+            }
             return usage;
         }
     }

@@ -52,7 +52,10 @@ namespace InControlCMD2
 
                             String device = getGuid(a);
 
-                            setPowerLevel(device, options.Power);
+                            if (device != "")
+                            {
+                                setPowerLevel(device, options.Power);
+                            }
                         }
                     }
                     //if the power value is set as a parameter and a Device Guid option is set
@@ -129,7 +132,7 @@ namespace InControlCMD2
                                 logger(String.Format("Toggle Power level for {0} to Off..", a));
                                 pushDevice(getGuid(a), 0);
                             }
-                            else
+                            else if (devicelevel == 0)
                             {
                                 logger(String.Format("Toggle Power level for {0} to On..", a));
                                 pushDevice(getGuid(a), 99);
@@ -156,7 +159,7 @@ namespace InControlCMD2
                                 logger(String.Format("Toggle Power level for {0} to Off..", b));
                                 pushDevice(b, 0);
                             }
-                            else
+                            else if (devicelevel == 0)
                             {
                                 logger(String.Format("Toggle Power level for {0} to On..", b));
                                 pushDevice(b, 99);
@@ -168,7 +171,7 @@ namespace InControlCMD2
             else
             {
                 logger("An error occurred processing parameters.");
-                Console.Write(options.GetUsage(result));
+                options.GetUsage(result);
             }
         }
 
@@ -211,7 +214,7 @@ namespace InControlCMD2
         /// Query a devices Power Level
         /// </summary>
         /// <param name="deviceid">Device id to query</param>
-        /// <returns></returns>
+        /// <returns>-1 if the device is not in the server's list.</returns>
         public static int getDeviceLevel(String deviceid)
         {
             WebClient wc = new WebClient();
@@ -225,7 +228,7 @@ namespace InControlCMD2
 
             List<DeviceJSON> jsonlist = JsonConvert.DeserializeObject<List<DeviceJSON>>(json);
 
-            int level = 0;
+            int level = -1;
             
             foreach (DeviceJSON device in jsonlist)
             {
@@ -258,20 +261,21 @@ namespace InControlCMD2
                     superlogger("http://" + settings.GetValue("InControlServer", "address") + ":" + settings.GetValue("InControlServer", "port") + "/zwave/setDeviceState?nodeId=" + deviceid + "&powered=false&level=" + powerlevel + "&password=*****&rnd=" + rnd);
                     wc.DownloadString(new Uri("http://" + settings.GetValue("InControlServer", "address") + ":" + settings.GetValue("InControlServer", "port") + "/zwave/setDeviceState?nodeId=" + deviceid + "&powered=false&level=" + powerlevel + "&password=" + settings.GetValue("InControlServer", "password") + "&rnd=" + rnd));
 
-                    wc.DownloadStringCompleted += new DownloadStringCompletedEventHandler(wc_PushDeviceCompleted);
+                    wc_PushDeviceCompleted(wc, null);
                 }
                 else
                 {
                     superlogger("http://" + settings.GetValue("InControlServer", "address") + ":" + settings.GetValue("InControlServer", "port") + "/zwave/setDeviceState?nodeId=" + deviceid + "&powered=true&level=" + powerlevel + "&password=*****&rnd=" + rnd);
                     wc.DownloadString(new Uri("http://" + settings.GetValue("InControlServer", "address") + ":" + settings.GetValue("InControlServer", "port") + "/zwave/setDeviceState?nodeId=" + deviceid + "&powered=true&level=" + powerlevel + "&password=" + settings.GetValue("InControlServer", "password") + "&rnd=" + rnd));
 
-                    wc.DownloadStringCompleted += new DownloadStringCompletedEventHandler(wc_PushDeviceCompleted);
+                    wc_PushDeviceCompleted(wc, null);
                 }
                 return true;
             }
             catch (Exception ex)
             {
                 logger(ex.Message);
+                Environment.ExitCode = 1;
                 return false;
             }
         }
@@ -303,6 +307,7 @@ namespace InControlCMD2
                 logger("ERROR: Finding Device with name '" + name + "' not found!");
                 logger("");
                 logger(e.Message);
+                Environment.ExitCode = 1;
                 return "";
             }
         }
@@ -312,13 +317,6 @@ namespace InControlCMD2
         /// </summary>
         public static void buildDevices()
         {
-            //Remove current entries
-            String[] entries = settings.GetEntryNames("Devices");
-            foreach (String entry in entries)
-            {
-                settings.RemoveEntry("Devices", entry);
-            }
-
             //Read devices from InControlServer
             WebClient wc = new WebClient();
             Random random = new Random();
@@ -329,6 +327,13 @@ namespace InControlCMD2
             var json = wc.DownloadString(new Uri("http://" + settings.GetValue("InControlServer", "address") + ":" + settings.GetValue("InControlServer", "port") + "/zwave/devices?password=" + settings.GetValue("InControlServer", "password") + "&rnd=" + rnd ));
 
             List<DeviceJSON> jsonlist = JsonConvert.DeserializeObject<List<DeviceJSON>>(json);
+
+            //Remove current entries
+            String[] entries = settings.GetEntryNames("Devices");
+            foreach (String entry in entries)
+            {
+                settings.RemoveEntry("Devices", entry);
+            }
 
             foreach (DeviceJSON key in jsonlist)
             {

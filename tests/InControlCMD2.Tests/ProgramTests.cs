@@ -87,14 +87,18 @@ namespace InControlCMD2.Tests
             {
                 Assert.Contains("--" + name, output);
             }
-            Assert.Contains("Press any key to exit..", output);
+            Assert.DoesNotContain("Press any key to exit..", output);
         }
 
         [Fact]
         public void BuildReplacesTheDevicesSection()
         {
-            WriteSettings("secret", "<entry name=\"Old Lamp\">" + Guid.NewGuid() + "</entry>");
+            string oldDevice = "<entry name=\"Old Lamp\">" + Guid.NewGuid() + "</entry>";
+            WriteSettings("wrong", oldDevice);
+            Run("-b -v", out _);
+            Assert.Contains(oldDevice, File.ReadAllText(SettingsFile));
 
+            WriteSettings("secret", oldDevice);
             Run("-b -v", out _);
 
             XElement devices = XDocument.Load(SettingsFile).Descendants("section").Single(s => (string)s.Attribute("name") == "Devices");
